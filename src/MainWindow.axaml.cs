@@ -63,6 +63,7 @@ public partial class MainWindow : Window
         btnLoadMoreThreads.Click += async (s, e) => await LoadMoreThreads();
         btnSendReply.Click += async (s, e) => await SendReply();
         btnSettings.Click += (s, e) => ShowSettings();
+        btnProfile.Click += (s, e) => ShowProfile();
         btnHistoryNav.Click += (s, e) => ShowHistory();
         
         var btnFav = new Button
@@ -529,6 +530,8 @@ public partial class MainWindow : Window
 
     private async Task LoadMoreThreads()
     {
+        await _viewModel.LoadThreadsAsync(_currentFid, _viewModel.CurrentPage + 1);
+        ShowThreadList();
     }
 
     private async Task SendReply()
@@ -945,7 +948,7 @@ public partial class MainWindow : Window
             // catch without any message.
             http.Timeout = TimeSpan.FromSeconds(10);
             http.DefaultRequestHeaders.UserAgent.ParseAdd("ForumGuangChang-Windows/2.0.0");
-            var resp = await http.GetStringAsync("https://updates.example/download/windows-update.json");
+            var resp = await http.GetStringAsync(ForumGuangChang.Utils.SettingsManager.Instance.AppServerUrl + "download/windows-update.json");
             using var doc = JsonDocument.Parse(resp);
             var root = doc.RootElement;
             if (!root.TryGetProperty("versionName", out var vnEl)) return;
@@ -972,7 +975,7 @@ public partial class MainWindow : Window
             {
                 // If the browser fails to launch, the error is ignored and the dialog still
                 // closes.
-                try { Process.Start(new ProcessStartInfo { FileName = "https://updates.example/", UseShellExecute = true }); } catch { }
+                try { Process.Start(new ProcessStartInfo { FileName = ForumGuangChang.Utils.SettingsManager.Instance.AppServerUrl, UseShellExecute = true }); } catch { }
                 dlg.Close();
             };
             btnLater.Click += (s, e) => dlg.Close();

@@ -11,7 +11,7 @@ namespace ForumGuangChang.Plugins;
 
 public class ZhengduPlugin : IForumPlugin
 {
-    private readonly string _baseUrl = "https://zd.hk/";
+    private readonly string _baseUrl = Utils.SettingsManager.Instance.ZhengduBaseUrl;
     private readonly string _appKey = "YOUR_APP_KEY";
     private readonly string _secretKey = "YOUR_SECRET_KEY";
     private string _auth = "";

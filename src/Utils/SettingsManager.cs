@@ -17,6 +17,11 @@ public class SettingsManager
 
     public static SettingsManager Instance => _instance ??= Load();
 
+    /// <summary>
+    /// The folder of settings.json; the favourite, history and block lists are kept beside it.
+    /// </summary>
+    public static string DataFolder => Path.GetDirectoryName(SettingsPath)!;
+
     private static SettingsManager Load()
     {
         try
@@ -46,4 +51,14 @@ public class SettingsManager
 
     public bool DarkMode { get; set; } = true;
     public bool ShowTutorial { get; set; } = true;
+
+    /// <summary>
+    /// The forum's JSON API that ZhengduPlugin talks to; a run or test may point it at this machine.
+    /// </summary>
+    public string ZhengduBaseUrl { get; set; } = "https://zd.hk/";
+
+    /// <summary>
+    /// The program's own server: update check, version history, media upload and pledge reports.
+    /// </summary>
+    public string AppServerUrl { get; set; } = "https://updates.example/";
 }

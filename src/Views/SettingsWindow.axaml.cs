@@ -50,7 +50,7 @@ public partial class SettingsWindow : Avalonia.Controls.Window
             // Windows 直接从服务器下载
             using var client = new System.Net.Http.HttpClient();
             client.Timeout = TimeSpan.FromSeconds(10);
-            var json = await client.GetStringAsync("http://updates.example/update-windows.json");
+            var json = await client.GetStringAsync(_settings.AppServerUrl + "update-windows.json");
             var data = System.Text.Json.JsonSerializer.Deserialize<WindowsUpdateData>(json);
 
             if (data == null)
@@ -334,7 +334,7 @@ public partial class SettingsWindow : Avalonia.Controls.Window
         {
             using var client = new System.Net.Http.HttpClient();
             client.Timeout = TimeSpan.FromSeconds(10);
-            var json = await client.GetStringAsync("http://updates.example/version-history.json");
+            var json = await client.GetStringAsync(_settings.AppServerUrl + "version-history.json");
             var data = System.Text.Json.JsonSerializer.Deserialize<VersionHistoryData>(json);
 
             if (data?.Versions == null || data.Versions.Count == 0)
