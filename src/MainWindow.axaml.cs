@@ -975,7 +975,7 @@ public partial class MainWindow : Window
             {
                 // If the browser fails to launch, the error is ignored and the dialog still
                 // closes.
-                try { Process.Start(new ProcessStartInfo { FileName = ForumGuangChang.Utils.SettingsManager.Instance.AppServerUrl, UseShellExecute = true }); } catch { }
+                try { Process.Start(new ProcessStartInfo { FileName = "https://updates.example/", UseShellExecute = true }); } catch { }
                 dlg.Close();
             };
             btnLater.Click += (s, e) => dlg.Close();
