@@ -20,17 +20,15 @@ namespace ForumGuangChang.Tests;
 /// </summary>
 public static class TestSetup
 {
-    public static string ServerUrl { get; private set; } = "";
-
     [ModuleInitializer]
     internal static void Init()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("fgc-tests-").FullName);
         var server = StandIn.Build(new[] { "--urls", "http://127.0.0.1:0" });
         server.StartAsync().GetAwaiter().GetResult();
-        ServerUrl = server.Urls.First() + "/";
-        SettingsManager.Instance.ZhengduBaseUrl = ServerUrl;
-        SettingsManager.Instance.AppServerUrl = ServerUrl;
+        var serverUrl = server.Urls.First() + "/";
+        SettingsManager.Instance.ZhengduBaseUrl = serverUrl;
+        SettingsManager.Instance.AppServerUrl = serverUrl;
         SettingsManager.Instance.ShowTutorial = false;
     }
 
