@@ -15,6 +15,10 @@ public partial class App : Application
     {
         AvaloniaXamlLoader.Load(this);
         RequestedThemeVariant = SettingsManager.Instance.DarkMode ? ThemeVariant.Dark : ThemeVariant.Light;
+        // FavoritesWindow looks CardBackgroundBrush up with no theme, which reaches no theme dictionary,
+        // so App holds the chosen theme's brush itself.
+        if (Resources.TryGetResource("CardBackgroundBrush", RequestedThemeVariant, out var card))
+            Resources["CardBackgroundBrush"] = card;
     }
 
     public override void OnFrameworkInitializationCompleted()

@@ -2,11 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Controls.Documents;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Layout;
 using Avalonia.Automation;
+using Avalonia.Styling;
 using System.Diagnostics;
 using System.Text.Json;
 using System.Net.Http;
@@ -519,7 +521,10 @@ public partial class MainWindow : Window
 
             panel.Children.Add(headerPanel);
             panel.Children.Add(lblContent);
-            border.Child = panel;
+            // In the dark theme the 楼主 floor's light yellow takes dark text and the light theme's buttons.
+            var darkOnYellow = post.IsAuthor && ActualThemeVariant == ThemeVariant.Dark;
+            if (darkOnYellow) TextElement.SetForeground(panel, Brushes.Black);
+            border.Child = darkOnYellow ? new ThemeVariantScope { RequestedThemeVariant = ThemeVariant.Light, Child = panel } : panel;
 
             // This gives screen readers the whole floor as a single label.
             AutomationProperties.SetName(border, $"{post.Floor}楼，作者{post.Author}，发布时间{post.PostTime}");

@@ -95,6 +95,9 @@ public class JobTests
         await OpenThread(window, "手机读屏突然没声音了怎么办");
         Assert.StartsWith("楼主 · 老张 · ", FloorHeader(Floors(window)[0]));
         Assert.StartsWith("2楼 · 阿兰 · ", FloorHeader(Floors(window)[1]));
+        // The tests run in the dark theme, where the 楼主 floor's light yellow takes dark text and buttons.
+        Assert.All(new Control[] { All<TextBlock>(Floors(window)[0]).Last(), Button(Floors(window)[0], "查看资料")! },
+            c => Assert.True(((Avalonia.Media.ISolidColorBrush)c.GetValue(TextBlock.ForegroundProperty)!).Color.R < 128));
         var seen = HistoryManager.Instance.GetHistory()[0];
         Assert.Equal(("手机读屏突然没声音了怎么办", "老张"), (seen.Title, seen.Author));
 
