@@ -265,6 +265,7 @@ public partial class MainWindow : Window
         threadDetailView.IsVisible = false;
         btnBack.IsVisible = false;
         btnLoadMoreThreads.IsVisible = false;
+        _currentFid = "";
 
         lblForumTitle.Text = _viewModel.CurrentPlugin?.PluginName ?? "请选择社区";
         // The forum buttons are rebuilt from Forums on every call, and the old buttons are dropped

@@ -10,7 +10,7 @@ namespace ForumGuangChang.Utils;
 public static class ContentRenderer
 {
     private static readonly HashSet<string> AudioExtensions = new(StringComparer.OrdinalIgnoreCase)
-        { "mp3", "m4a", "wav", "ogg", "aac", "flac", "wma", "amr", "opus", "m4b", "mp4", "3gp" };
+        { "mp3", "m4a", "wav", "ogg", "aac", "flac", "wma", "amr", "opus", "m4b" };
     private static readonly HashSet<string> ImageExtensions = new(StringComparer.OrdinalIgnoreCase)
         { "jpg", "jpeg", "png", "gif", "webp", "bmp", "heic", "svg" };
     private static readonly HashSet<string> VideoExtensions = new(StringComparer.OrdinalIgnoreCase)
@@ -115,13 +115,12 @@ public static class ContentRenderer
 
             var ext = Path.GetExtension(url.Split('?')[0].Split('#')[0]).TrimStart('.').ToLower();
 
-            bool isAudio = AudioExtensions.Contains(ext) || AudioExtensions.Any(e => url.ToLower().Contains("." + e));
-            bool isImage = ImageExtensions.Contains(ext) || ImageExtensions.Any(e => url.ToLower().Contains("." + e)) ||
+            bool isAudio = AudioExtensions.Contains(ext) || AudioExtensions.Any(e => Regex.IsMatch(url, $@"\.{e}(?![a-z0-9])", RegexOptions.IgnoreCase));
+            bool isImage = ImageExtensions.Contains(ext) || ImageExtensions.Any(e => Regex.IsMatch(url, $@"\.{e}(?![a-z0-9])", RegexOptions.IgnoreCase)) ||
                            desc.Contains("查看图片");
             bool isVideo = VideoExtensions.Contains(ext) || desc.Contains("视频") || url.ToLower().Contains("/video/");
 
-            if (!isAudio)
-                links.Add(new LinkItem { Url = url, Description = desc, IsImage = isImage, IsVideo = isVideo && !isImage });
+            links.Add(new LinkItem { Url = url, Description = desc, IsAudio = isAudio, IsImage = isImage, IsVideo = isVideo && !isImage });
         }
 
         return links;

@@ -164,6 +164,9 @@ public partial class PostThreadWindow : Window
             return;
         }
 
+        // The button stays disabled while the request is pending, so a second click cannot post
+        // the thread twice.
+        btnPost.IsEnabled = false;
         try
         {
             var success = await _plugin!.PostThread(_fid, title, content, tag);
@@ -182,6 +185,10 @@ public partial class PostThreadWindow : Window
         catch (Exception ex)
         {
             lblError.Text = "发帖失败：" + ex.Message;
+        }
+        finally
+        {
+            btnPost.IsEnabled = true;
         }
     }
 

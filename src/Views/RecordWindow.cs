@@ -25,6 +25,7 @@ public class RecordWindow : Window
     private Button _btnRecord;
     private Button _btnUpload;
     private Timer? _tick;
+    private readonly object _writerLock = new();
 
     public RecordWindow(Action<string> onInsert)
     {
@@ -78,6 +79,7 @@ public class RecordWindow : Window
         }
         try
         {
+            _waveIn?.Dispose();
             _waveIn = new WaveInEvent
             {
                 WaveFormat = new WaveFormat(16000, 16, 1),
@@ -88,14 +90,15 @@ public class RecordWindow : Window
             // a failed start.
             _writer = new WaveFileWriter(_wavPath, _waveIn.WaveFormat);
             // DataAvailable can fire on a background thread after the writer has been disposed and
-            // nulled; the null check lets late buffers drop instead of writing to a closed file.
+            // nulled; the lock and the null check let late buffers drop instead of writing to a
+            // closed file.
             _waveIn.DataAvailable += (s, e2) =>
             {
-                if (_writer is not null) _writer.Write(e2.Buffer, 0, e2.BytesRecorded);
+                lock (_writerLock) _writer?.Write(e2.Buffer, 0, e2.BytesRecorded);
             };
             _waveIn.RecordingStopped += (s, e2) =>
             {
-                try { _writer?.Flush(); } catch { }
+                lock (_writerLock) { try { _writer?.Flush(); } catch { } }
             };
             _waveIn.StartRecording();
             _recording = true;
@@ -126,6 +129,16 @@ public class RecordWindow : Window
         }
         catch (Exception ex)
         {
+            // A failed start releases the device, and the writer and file it created, so no
+            // unfinished file can be uploaded.
+            if (_writer != null)
+            {
+                try { _writer.Dispose(); } catch { }
+                _writer = null;
+                try { File.Delete(_wavPath); } catch { }
+            }
+            try { _waveIn?.Dispose(); } catch { }
+            _waveIn = null;
             _status.Text = "无法访问麦克风：" + ex.Message + "。请检查麦克风设备或权限。";
         }
     }
@@ -135,13 +148,16 @@ public class RecordWindow : Window
         _recording = false;
         _tick?.Dispose();
         try { _waveIn?.StopRecording(); } catch { }
-        try
+        lock (_writerLock)
         {
-            _writer?.Flush();
-            _writer?.Dispose();
-            _writer = null;
+            try
+            {
+                _writer?.Flush();
+                _writer?.Dispose();
+                _writer = null;
+            }
+            catch { }
         }
-        catch { }
         _btnRecord.Content = "开始录音";
         if (File.Exists(_wavPath))
         {

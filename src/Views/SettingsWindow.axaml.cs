@@ -130,7 +130,7 @@ public partial class SettingsWindow : Avalonia.Controls.Window
                 downloadBtn.Click += (s, e) =>
                 {
                     if (Uri.TryCreate(data.DownloadUrl, UriKind.Absolute, out var downloadUri) &&
-                        (downloadUri.Scheme == Uri.UriSchemeHttps || downloadUri.Scheme == Uri.UriSchemeHttp))
+                        downloadUri.Scheme == Uri.UriSchemeHttps)
                     {
                         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                         {

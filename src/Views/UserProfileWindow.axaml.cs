@@ -108,16 +108,31 @@ public partial class UserProfileWindow : Window
     {
         // Second guard: returns without fetching when no profile was loaded.
         if (_profile == null) return;
-        // Only the first page is requested.
-        var threads = await _plugin!.GetUserThreads(_uid, 1);
-        ShowThreadListDialog("发表的主题", threads);
+        // Only the first page is requested. A failed fetch is shown in the username label, as a
+        // failed profile load is.
+        try
+        {
+            var threads = await _plugin!.GetUserThreads(_uid, 1);
+            ShowThreadListDialog("发表的主题", threads);
+        }
+        catch (Exception ex)
+        {
+            lblUsername.Text = "加载失败：" + ex.Message;
+        }
     }
 
     private async Task ShowUserPosts()
     {
         if (_profile == null) return;
-        var posts = await _plugin!.GetUserPosts(_uid, 1);
-        ShowThreadListDialog("参与的主题", posts);
+        try
+        {
+            var posts = await _plugin!.GetUserPosts(_uid, 1);
+            ShowThreadListDialog("参与的主题", posts);
+        }
+        catch (Exception ex)
+        {
+            lblUsername.Text = "加载失败：" + ex.Message;
+        }
     }
 
     private async Task ToggleFollow()

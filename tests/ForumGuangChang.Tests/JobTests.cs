@@ -135,8 +135,20 @@ public class JobTests
         Assert.Equal("请输入标题", Named<TextBlock>(post, "lblError").Text);
         Named<TextBox>(post, "txtTitle").Text = "本周六线下聚会";
         Click(Named<Button>(post, "btnPost"));
+        Assert.False(Named<Button>(post, "btnPost").IsEnabled);
         await Until(() => Status(window) == "发帖成功" && ThreadRows(window).Any(r => RowTitle(r) == "本周六线下聚会"));
         Assert.False(post.IsVisible);
+
+        // Back home no board is chosen any more, so the post goes to the first listed board, a
+        // virtual one the forum refuses, and not to 生活杂谈.
+        await KeyPress(window, Key.Escape);
+        await KeyPress(window, Key.N, RawInputModifiers.Control);
+        await Until(() => Owned(window, "发帖") is { IsVisible: true });
+        post = Owned(window, "发帖")!;
+        Named<TextBox>(post, "txtTitle").Text = "首页发的帖";
+        Named<TextBox>(post, "txtContent").Text = "内容";
+        Click(Named<Button>(post, "btnPost"));
+        await Until(() => Named<TextBlock>(post, "lblError").Text == "发帖失败：板块不存在");
     }
 
     [AvaloniaFact]
@@ -340,6 +352,11 @@ public class JobTests
         Click(Named<Button>(profile, "btnUserThreads"));
         await Until(() => Owned(profile, "发表的主题") != null);
         Assert.Contains("周末去公园听鸟叫", Texts(Owned(profile, "发表的主题")!));
+
+        // A second login of the same account ends this window's login, so the next fetch fails.
+        await LoggedInMain("老张", "laozhang789");
+        Click(Named<Button>(profile, "btnUserPosts"));
+        await Until(() => Named<TextBlock>(profile, "lblUsername").Text!.StartsWith("加载失败："));
     }
 
     [AvaloniaFact]

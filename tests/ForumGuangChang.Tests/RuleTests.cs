@@ -69,17 +69,20 @@ public class RuleTests
         var content = "看 [url=https://a.example/x]说明[/url] 和 [url]https://b.example/y[/url]，" +
                       "[img]https://c.example/p.png[/img] [audio]https://d.example/s.mp3|歌[/audio] " +
                       "[video]https://e.example/v.mp4[/video] 还有 https://f.example/z";
+        var bare = " https://g.example/t.mp3 https://h.example/m.mp4 https://www.opusdei.example/";
         Assert.Equal("看 <a href=\"https://a.example/x\">说明</a> 和 <a href=\"https://b.example/y\">https://b.example/y</a>，" +
                      "<a href=\"https://c.example/p.png\">查看图片</a> <audio src=\"https://d.example/s.mp3\">歌</audio> " +
                      "<video src=\"https://e.example/v.mp4\">视频</video> 还有 <a href=\"https://f.example/z\">https://f.example/z</a>",
             ContentRenderer.ProcessContent(content, "html"));
 
-        var links = ContentRenderer.ExtractLinks(content, "html");
+        var links = ContentRenderer.ExtractLinks(content + bare, "html");
         Assert.Equal(new[]
         {
             ("https://d.example/s.mp3", "歌", "audio"), ("https://e.example/v.mp4", "视频", "video"),
             ("https://a.example/x", "说明", "link"), ("https://b.example/y", "https://b.example/y", "link"),
-            ("https://c.example/p.png", "查看图片", "image"), ("https://f.example/z", "https://f.example/z", "link")
+            ("https://c.example/p.png", "查看图片", "image"), ("https://f.example/z", "https://f.example/z", "link"),
+            ("https://g.example/t.mp3", "https://g.example/t.mp3", "audio"), ("https://h.example/m.mp4", "https://h.example/m.mp4", "video"),
+            ("https://www.opusdei.example/", "https://www.opusdei.example/", "link")
         }, links.Select(l => (l.Url, l.Description, l.IsAudio ? "audio" : l.IsVideo ? "video" : l.IsImage ? "image" : "link")));
     }
 }
