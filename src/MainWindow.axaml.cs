@@ -542,12 +542,15 @@ public partial class MainWindow : Window
 
     private async Task SendReply()
     {
-        if (_viewModel.CurrentPlugin == null || _viewModel.CurrentThread == null) return;
+        // A disabled send button means a reply is still being sent, so Ctrl+Enter does not send it
+        // twice either.
+        if (_viewModel.CurrentPlugin == null || _viewModel.CurrentThread == null || !btnSendReply.IsEnabled) return;
         
         // Trimming means a whitespace-only reply is never sent.
         var content = txtReply.Text?.Trim();
         if (string.IsNullOrEmpty(content)) return;
 
+        btnSendReply.IsEnabled = false;
         try
         {
             await _viewModel.CurrentPlugin.ReplyThread(_viewModel.CurrentThread.Tid, content);
@@ -560,6 +563,10 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             _viewModel.StatusMessage = $"回复失败：{ex.Message}";
+        }
+        finally
+        {
+            btnSendReply.IsEnabled = true;
         }
     }
 

@@ -132,11 +132,18 @@ public partial class SettingsWindow : Avalonia.Controls.Window
                     if (Uri.TryCreate(data.DownloadUrl, UriKind.Absolute, out var downloadUri) &&
                         downloadUri.Scheme == Uri.UriSchemeHttps)
                     {
-                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+                        try
                         {
-                            FileName = downloadUri.AbsoluteUri,
-                            UseShellExecute = true
-                        });
+                            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+                            {
+                                FileName = downloadUri.AbsoluteUri,
+                                UseShellExecute = true
+                            });
+                        }
+                        catch (Exception ex)
+                        {
+                            lblStatus.Text = "打开失败：" + ex.Message;
+                        }
                     }
                     else
                     {

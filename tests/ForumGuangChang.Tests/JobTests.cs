@@ -165,6 +165,7 @@ public class JobTests
         await KeyPress(window, Key.R, RawInputModifiers.Control);
         Assert.True(reply.IsFocused);
         reply.Text = "朋友圈的按钮也能读了。";
+        _ = KeyPress(window, Key.Enter, RawInputModifiers.Control);
         await KeyPress(window, Key.Enter, RawInputModifiers.Control);
         await Until(() => Floors(window).Count == before + 1);
         Assert.StartsWith("朋友圈的按钮也能读了。", Texts(Floors(window)[^1]).Last());
