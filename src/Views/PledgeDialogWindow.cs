@@ -18,10 +18,7 @@ public class PledgeDialogWindow : Window
     private CheckBox? _check;
     private Button? _btnAgree;
     private Timer? _timer;
-    /// <summary>
-    /// Must match the literal 15 shown in the automation name, tip and initial button text.
-    /// </summary>
-    private int _secondsLeft = 15;
+    private int _secondsLeft = PledgeTexts.ReadSeconds;
 
     private PledgeDialogWindow() { }
 
@@ -37,7 +34,7 @@ public class PledgeDialogWindow : Window
 
     private void BuildUi()
     {
-        Title = "我们来手拉手约定一下吧";
+        Title = PledgeTexts.Title;
         Width = 560;
         Height = 560;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
@@ -61,28 +58,28 @@ public class PledgeDialogWindow : Window
         };
         scroller.Content = body;
         AutomationProperties.SetName(scroller, "承诺书正文。请仔细阅读，" +
-            15 + "秒后可以同意。");
+            PledgeTexts.ReadSeconds + "秒后可以同意。");
         Grid.SetRow(scroller, 0);
         grid.Children.Add(scroller);
 
         // 勾选项
-        _check = new CheckBox { Content = "我已认真读完并理解上面的约定",
+        _check = new CheckBox { Content = PledgeTexts.CheckText,
             Margin = new Avalonia.Thickness(0, 10, 0, 6) };
-        AutomationProperties.SetName(_check, "我已认真读完并理解上面的约定");
+        AutomationProperties.SetName(_check, PledgeTexts.CheckText);
         Grid.SetRow(_check, 1);
         grid.Children.Add(_check);
 
         // 倒计时提示
-        var tip = new TextBlock { Text = "请阅读至少" + 15 + "秒后勾选并同意", FontSize = 11, Foreground = Brushes.Gray,
+        var tip = new TextBlock { Text = "请阅读至少" + PledgeTexts.ReadSeconds + "秒后勾选并同意", FontSize = 11, Foreground = Brushes.Gray,
             Margin = new Avalonia.Thickness(0, 0, 0, 8) };
         Grid.SetRow(tip, 2);
         grid.Children.Add(tip);
 
         // 同意按钮
-        _btnAgree = new Button { Content = "我会遵守契约精神的（" + 15 + "秒）",
+        _btnAgree = new Button { Content = PledgeTexts.AgreeText + "（" + PledgeTexts.ReadSeconds + "秒）",
             IsEnabled = false, HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Center };
-        AutomationProperties.SetName(_btnAgree, "我会遵守契约精神的");
+        AutomationProperties.SetName(_btnAgree, PledgeTexts.AgreeText);
         _btnAgree.Click += OnAgreeClick;
         Grid.SetRow(_btnAgree, 3);
         grid.Children.Add(_btnAgree);
@@ -95,8 +92,8 @@ public class PledgeDialogWindow : Window
         // 倒计时
         _timer = new Timer(_ =>
         {
-            // Runs on a thread-pool thread every 1000 ms after a 1000 ms delay, so with a start of
-            // 15 the button unlocks on the 15th tick, about 15 seconds after construction.
+            // Runs on a thread-pool thread every 1000 ms after a 1000 ms delay, so the button
+            // unlocks on tick ReadSeconds, about ReadSeconds seconds after construction.
             _secondsLeft--;
             // Control updates must happen on the UI thread, so only the counter changes here and
             // the rest is posted.
@@ -104,14 +101,14 @@ public class PledgeDialogWindow : Window
             {
                 if (_secondsLeft > 0)
                 {
-                    _btnAgree!.Content = "我会遵守契约精神的（" + _secondsLeft + "秒）";
+                    _btnAgree!.Content = PledgeTexts.AgreeText + "（" + _secondsLeft + "秒）";
                 }
                 else
                 {
                     // Stops further ticks once the count reaches zero; later posted callbacks
                     // would also land in this branch.
                     _timer?.Dispose();
-                    _btnAgree!.Content = "我会遵守契约精神的";
+                    _btnAgree!.Content = PledgeTexts.AgreeText;
                     _btnAgree.IsEnabled = true;
                     tip.Text = "可以同意了";
                 }
