@@ -401,7 +401,7 @@ public class ZhengduPlugin : IForumPlugin
         var fid = ToStrSafe(thread, "fid");
 
         var posts = new List<PostItem>();
-        int floor = 0;
+        int index = 0;
         if (postlist.ValueKind == System.Text.Json.JsonValueKind.Array)
         {
             foreach (var p in postlist.EnumerateArray())
@@ -421,14 +421,14 @@ public class ZhengduPlugin : IForumPlugin
                     AuthorId = uid,
                     PostTime = ToStrSafe(p, "dateline_fmt"),
                     Content = fullContent,
-                    Floor = floor == 0 ? 0 : ToIntSafe(p, "floor"),
-                    IsAuthor = floor == 0,
+                    Floor = index == 0 ? 0 : ToIntSafe(p, "floor"),
+                    IsAuthor = index == 0,
                     IsOwn = isOwn,
                     CanEdit = isOwn,
                     CanDelete = false,
                     ContentFormat = "html"
                 });
-                floor++;
+                index++;
             }
         }
 
