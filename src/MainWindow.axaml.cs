@@ -787,7 +787,7 @@ public partial class MainWindow : Window
             {
                 try
                 {
-                    var url = (string)((Button)s!).Tag!;
+                    var url = link.Url;
                     // Only absolute http or https addresses are handed to the shell. Any other
                     // scheme just sets a status message. The dialog closes either way.
                     if (Uri.TryCreate(url, UriKind.Absolute, out var uri)

@@ -87,10 +87,10 @@ public partial class UserProfileWindow : Window
             // Reached only after a non-null profile, so on a failed lookup or an exception every
             // action button stays hidden.
             btnUserThreads.IsVisible = _plugin!.SupportsUserThreads;
-            btnUserPosts.IsVisible = _plugin!.SupportsUserPosts;
-            btnFollow.IsVisible = _plugin!.SupportsFollow;
-            btnFriends.IsVisible = _plugin!.SupportsFriends;
-            btnFans.IsVisible = _plugin!.SupportsFans;
+            btnUserPosts.IsVisible = _plugin.SupportsUserPosts;
+            btnFollow.IsVisible = _plugin.SupportsFollow;
+            btnFriends.IsVisible = _plugin.SupportsFriends;
+            btnFans.IsVisible = _plugin.SupportsFans;
 
             // Otherwise the button keeps the "关注" text from the markup.
             if (_plugin.SupportsFollow && _profile.IsFollowing)
