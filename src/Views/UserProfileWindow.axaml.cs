@@ -86,7 +86,7 @@ public partial class UserProfileWindow : Window
 
             // Reached only after a non-null profile, so on a failed lookup or an exception every
             // action button stays hidden.
-            btnUserThreads.IsVisible = _plugin!.SupportsUserThreads;
+            btnUserThreads.IsVisible = _plugin.SupportsUserThreads;
             btnUserPosts.IsVisible = _plugin.SupportsUserPosts;
             btnFollow.IsVisible = _plugin.SupportsFollow;
             btnFriends.IsVisible = _plugin.SupportsFriends;
